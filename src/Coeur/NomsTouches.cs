@@ -39,6 +39,14 @@ namespace Pointeur.Coeur
             { 111, new[] { "Pavé /", "Num /" } }
         };
 
+        /// <summary>Le nom de la touche dans la langue voulue, F1 à F24 compris ; null pour les autres.</summary>
+        public static string Nom(int touche, LangueTouches langue)
+        {
+            if (EstTouchesFonction(touche)) return "F" + (touche - 0x6F);
+            string[] noms;
+            return Noms.TryGetValue(touche, out noms) ? noms[langue == LangueTouches.Anglais ? 1 : 0] : null;
+        }
+
         public static string NomMaj(LangueTouches langue) => langue == LangueTouches.Anglais ? "Shift" : "Maj";
 
         /// <summary>Les touches affichées seules, sans modificateur : la saisie normale reste privée.</summary>

@@ -112,7 +112,7 @@ namespace Pointeur
                 string installe = VersionDuFichier(Installation.Programme);
                 var aiguillage = MiseAJour.Decider(
                     Installation.EstLeProgrammeInstalle(ceFichier), ceLogiciel, installe);
-                if (aiguillage == Aiguillage.Poursuivre) return false;
+                if (aiguillage == Aiguillage.Continuer) return false;
                 if (aiguillage == Aiguillage.LancerInstallee) return LancerLaCopieInstallee();
                 if (dejaRepondu && UneCopieTourne()) return false;
                 question = "Priraro Halo " + MiseAJour.Lisible(installe, ceLogiciel)

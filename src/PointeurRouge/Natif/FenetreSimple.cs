@@ -11,6 +11,7 @@ namespace Pointeur.Natif
         {
             CreateHandle(new CreateParams
             {
+                Caption = "",
                 Style = unchecked((int)Win.WS_POPUP),
                 ExStyle = (int)(Win.WS_EX_LAYERED | Win.WS_EX_TOPMOST | Win.WS_EX_TRANSPARENT
                               | Win.WS_EX_TOOLWINDOW | Win.WS_EX_NOACTIVATE),
