@@ -25,7 +25,7 @@ namespace Pointeur.Entrees
 
         public CrochetSouris()
         {
-            _fil = SynchronizationContext.Current ?? new SynchronizationContext();
+            _fil = SynchronizationContext.Current ?? new System.Windows.Forms.WindowsFormsSynchronizationContext();
             _procedure = Procedure;
             _derniere = Ecrans.PositionSouris();
             Installer();

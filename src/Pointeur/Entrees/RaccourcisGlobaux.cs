@@ -51,7 +51,10 @@ namespace Pointeur.Entrees
         public void Dispose()
         {
             ToutRetirer();
-            DestroyHandle();
+            // Lâchée puis détruite, comme FenetreSimple : Mono refuse DestroyHandle hors d'un contrôle.
+            IntPtr fenetre = Handle;
+            ReleaseHandle();
+            Win.DestroyWindow(fenetre);
         }
     }
 }

@@ -30,6 +30,12 @@ namespace Pointeur.Natif
         public void PasserDevant() =>
             Win.SetWindowPos(Handle, Win.HWND_TOPMOST, 0, 0, 0, 0, Win.SWP_NOSIZE | Win.SWP_NOMOVE | Win.SWP_NOACTIVATE);
 
-        public void Dispose() => DestroyHandle();
+        // Lâchée puis détruite : Mono ne sait détruire par DestroyHandle que la fenêtre d'un contrôle.
+        public void Dispose()
+        {
+            IntPtr fenetre = Handle;
+            ReleaseHandle();
+            Win.DestroyWindow(fenetre);
+        }
     }
 }
