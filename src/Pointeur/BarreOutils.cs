@@ -62,11 +62,11 @@ namespace Pointeur
             for (int i = 0; i < noms.Length; i++)
             {
                 Fonction fonction = (Fonction)i;
-                _fonctions[fonction] = Bouton(noms[i], 128 + i * 68, 8, 64, () => _controleur.Basculer(fonction));
+                _fonctions[fonction] = Bouton(noms[i], 128 + i * 80, 8, 76, () => _controleur.Basculer(fonction));
             }
-            _bulle.SetToolTip(Bouton("Réglages", 544, 8, 80, _controleur.OuvrirReglages), "Ouvrir les réglages");
-            _bulle.SetToolTip(Bouton("–", 628, 8, 28, () => _controleur.Modifier(r => r.BarreReduite = true)), "Replier la barre");
-            _bulle.SetToolTip(Bouton("×", 660, 8, 28, () => _controleur.Modifier(r => r.BarreVisible = false)),
+            _bulle.SetToolTip(Bouton("Réglages", 616, 8, 80, _controleur.OuvrirReglages), "Ouvrir les réglages");
+            _bulle.SetToolTip(Bouton("–", 700, 8, 28, () => _controleur.Modifier(r => r.BarreReduite = true)), "Replier la barre");
+            _bulle.SetToolTip(Bouton("×", 732, 8, 28, () => _controleur.Modifier(r => r.BarreVisible = false)),
                 "Fermer la barre (menu de l'icône : Barre d'outils pour la rouvrir)");
 
             string[] outils = { "✎", "╱", "→", "▭", "◯", "⌫" };
@@ -102,7 +102,7 @@ namespace Pointeur
             x += 8;
             _annuler = Bouton("↶", x, 42, 28, () => _controleur.Ardoise.Annuler());
             _bulle.SetToolTip(_annuler, "Annuler le dernier trait");
-            _corbeille = Bouton("🗑", x + 30, 42, 28, () => _controleur.Ardoise.ToutEffacer());
+            _corbeille = Bouton("⌧", x + 30, 42, 28, () => _controleur.Ardoise.ToutEffacer());
             _bulle.SetToolTip(_corbeille, "Tout effacer");
 
             _tailleDepliee = new Size(x + 66, 80);
