@@ -55,7 +55,7 @@ namespace Pointeur.Tests
             }
             var relus = Reglages.DepuisTexte(File.ReadAllText(fichier));
             Assert.Equal(123, relus.HaloTaille);
-            Assert.True(File.ReadAllText(fichier).Contains("; Réglages d'Priraro Halo"));
+            Assert.Contains("; Réglages d'Priraro Halo", File.ReadAllText(fichier));
         }
 
         [Fact]
