@@ -42,15 +42,17 @@ static pthread_mutex_t verrou = PTHREAD_MUTEX_INITIALIZER;
 /* ------------------------------------------------------------------ windows: places, styles */
 
 typedef struct { void *hwnd; RECT r; int visible, style, exstyle; } fenetre;
-static fenetre fenetres[512];
-static int nb_fenetres;
+#define NB_MAXI 4096
+static fenetre fenetres[NB_MAXI];
+static int nb_fenetres, recyclee;
 
 static fenetre *trouver(void *hwnd, int creer)
 {
     for (int i = 0; i < nb_fenetres; i++)
         if (fenetres[i].hwnd == hwnd) return &fenetres[i];
-    if (!creer || nb_fenetres == 512) return NULL;
-    fenetre *f = &fenetres[nb_fenetres++];
+    if (!creer) return NULL;
+    /* full: the oldest entries are taken again (Mono's own windows are never destroyed here) */
+    fenetre *f = nb_fenetres < NB_MAXI ? &fenetres[nb_fenetres++] : &fenetres[recyclee++ % NB_MAXI];
     memset(f, 0, sizeof *f);
     f->hwnd = hwnd;
     return f;
