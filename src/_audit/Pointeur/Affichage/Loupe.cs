@@ -48,6 +48,7 @@ namespace Pointeur.Affichage {
             catch (EntryPointNotFoundException) { } // Windows d'avant 2018 : l'image reste adoucie
             _suivi.Start();
             Suivre();
+            _hote.Afficher();
         }
 
         bool Allumer() {
@@ -94,7 +95,6 @@ namespace Pointeur.Affichage {
             Point coin = Coin(souris, diametre, _reglages.LoupeZoom, _reglages.LoupeACote,
                               Screen.FromPoint(souris).Bounds, echelle);
             _hote.Placer(coin.X, coin.Y, diametre, diametre);
-            _hote.Afficher();
             _dessus.Placer(coin.X - Bord, coin.Y - Bord);
 
             int cote = Calculs.CoteSourceLoupe(diametre, _reglages.LoupeZoom);
