@@ -461,11 +461,22 @@ static void clavier(Display *d, int code, int enfonce, int repete)
     if (n) XFlush(d);
 }
 
-/* XInput2 raw events on the root window: none is missed, however short the tap or click. */
+/* Once no hook and no shortcut is left, the thread ends (Mono waits for it before the process ends). */
+static int plus_personne(void)
+{
+    pthread_mutex_lock(&verrou);
+    int fini = !crochet_souris && !crochet_clavier && !nb_raccourcis;
+    if (fini) fil_lance = 0;
+    pthread_mutex_unlock(&verrou);
+    return fini;
+}
+
+/* XInput2 raw events on the root window: none is missed, however short the tap or click.
+   From 2.1 on they come during grabs too: the press on a window grabs the pointer until the release. */
 static void *ecouter(void *rien)
 {
     Display *d = XOpenDisplay(NULL);
-    int opcode, evenement, erreur, majeur = 2, mineur = 0;
+    int opcode, evenement, erreur, majeur = 2, mineur = 2;
     if (!d || !XQueryExtension(d, "XInputExtension", &opcode, &evenement, &erreur) || XIQueryVersion(d, &majeur, &mineur) != Success) {
         fprintf(stderr, "[windows] no X display with XInput2: no mouse or keyboard input\n");
         return NULL;
@@ -483,6 +494,7 @@ static void *ecouter(void *rien)
     for (;;) {
         XEvent e;
         while (!XPending(d)) {
+            if (plus_personne()) { XCloseDisplay(d); trace("input thread ends"); return NULL; }
             fd_set lire;
             FD_ZERO(&lire);
             FD_SET(ConnectionNumber(d), &lire);
