@@ -48,14 +48,16 @@ namespace Pointeur
 
             Controls.Add(entete); Controls.Add(menu); Controls.Add(_contenu);
             Scale(new SizeF(_facteur, _facteur));
-            // À chaque activation : la page qu'on venait de regarder, pas toujours la première.
-            Activated += (_, __) => Montrer(_page);
+            // À chaque activation : la page qu'on venait de regarder, pas toujours la première,
+            // refaite seulement si les réglages ont changé ailleurs (icône, barre, rechargement).
+            Activated += (_, __) => { if (Affiches() != _affiches) Montrer(_page); };
             FormClosed += (_, __) => _controleur.SuspendreRaccourcis(false);
         }
 
         internal void Montrer(string page)
         {
             _page = page;
+            _affiches = Affiches();
             foreach (var o in _onglets)
             {
                 var actif = (string)o.Tag == page;
@@ -172,7 +174,7 @@ namespace Pointeur
                         Text = "Démarrer Priraro Halo avec Windows", Checked = DemarrageWindows.EstActif(),
                         Location = new Point(16, _y), AutoSize = true
                     };
-                    demarrage.CheckedChanged += (_, __) => DemarrageWindows.Definir(demarrage.Checked);
+                    demarrage.CheckedChanged += (_, __) => { DemarrageWindows.Definir(demarrage.Checked); _affiches = Affiches(); };
                     demarrage.Enabled = _controleur.EmplacementReglages != null;
                     _contenu.Controls.Add(demarrage);
                     _y += 40;
@@ -211,7 +213,14 @@ namespace Pointeur
             Montrer(page);
         }
 
-        private void Changer(Action<Reglages> changement) { _controleur.Modifier(changement); }
+        private void Changer(Action<Reglages> changement)
+        {
+            _controleur.Modifier(changement);
+            _affiches = Affiches();
+        }
+
+        /// <summary>Ce que montrent les pages : les réglages et le démarrage avec Windows.</summary>
+        private string Affiches() { return _controleur.Reglages.EnTexte() + DemarrageWindows.EstActif(); }
 
         private Label Libelle(string texte)
         {
@@ -468,5 +477,6 @@ namespace Pointeur
         private readonly List<Button> _onglets = new List<Button>();
         private readonly ToolTip _bulle = new ToolTip();
         private string _page = Pages[0];
+        private string _affiches;
     }
 }
