@@ -80,8 +80,10 @@ namespace Pointeur.Stockage
                 // Un BOM au début : PowerShell et Notepad ouvrent alors le fichier en UTF-8
                 // au lieu de le lire dans la page de code par défaut (chemins accentués sains).
                 File.WriteAllText(brouillon, reglages.EnTexte(), new UTF8Encoding(true));
-                File.Copy(brouillon, _chemin, true);
-                File.Delete(brouillon);
+                if (File.Exists(_chemin))
+                    File.Replace(brouillon, _chemin, null);
+                else
+                    File.Move(brouillon, _chemin);
             }
             catch (IOException) { }
             catch (UnauthorizedAccessException) { }
