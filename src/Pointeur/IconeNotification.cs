@@ -113,7 +113,7 @@ namespace Pointeur
         {
             try
             {
-                Process.Start(Path.Combine(Environment.SystemDirectory, "notepad.exe"), "\"" + chemin + "\"");
+                using (Process.Start(Path.Combine(Environment.SystemDirectory, "notepad.exe"), "\"" + chemin + "\"")) { }
             }
             catch (Exception) { }
         }
