@@ -49,7 +49,8 @@ namespace Pointeur
             Controls.Add(entete); Controls.Add(menu); Controls.Add(_contenu);
             Scale(new SizeF(_facteur, _facteur));
             // À chaque activation : la page qu'on venait de regarder, pas toujours la première,
-            // refaite seulement si les réglages ont changé ailleurs (icône, barre, rechargement).
+            // refaite seulement si les réglages ont changé ailleurs (icône, barre, rechargement) entre-temps.
+            Deactivate += (_, __) => _affiches = Affiches();
             Activated += (_, __) => { if (Affiches() != _affiches) Montrer(_page); };
             FormClosed += (_, __) => _controleur.SuspendreRaccourcis(false);
         }
@@ -57,7 +58,6 @@ namespace Pointeur
         internal void Montrer(string page)
         {
             _page = page;
-            _affiches = Affiches();
             foreach (var o in _onglets)
             {
                 var actif = (string)o.Tag == page;
@@ -174,7 +174,7 @@ namespace Pointeur
                         Text = "Démarrer Priraro Halo avec Windows", Checked = DemarrageWindows.EstActif(),
                         Location = new Point(16, _y), AutoSize = true
                     };
-                    demarrage.CheckedChanged += (_, __) => { DemarrageWindows.Definir(demarrage.Checked); _affiches = Affiches(); };
+                    demarrage.CheckedChanged += (_, __) => DemarrageWindows.Definir(demarrage.Checked);
                     demarrage.Enabled = _controleur.EmplacementReglages != null;
                     _contenu.Controls.Add(demarrage);
                     _y += 40;
@@ -213,11 +213,7 @@ namespace Pointeur
             Montrer(page);
         }
 
-        private void Changer(Action<Reglages> changement)
-        {
-            _controleur.Modifier(changement);
-            _affiches = Affiches();
-        }
+        private void Changer(Action<Reglages> changement) { _controleur.Modifier(changement); }
 
         /// <summary>Ce que montrent les pages : les réglages et le démarrage avec Windows.</summary>
         private string Affiches() { return _controleur.Reglages.EnTexte() + DemarrageWindows.EstActif(); }
