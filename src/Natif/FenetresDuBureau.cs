@@ -18,7 +18,7 @@ namespace Pointeur.Natif
             for (IntPtr h = Win.GetTopWindow(IntPtr.Zero); h != IntPtr.Zero; h = Win.GetWindow(h, Win.GW_HWNDNEXT))
             {
                 if (!EstVisible(h)) continue;
-                Win.ProcessusDeLaFenetre(h, out uint processus);
+                Win.GetWindowThreadProcessId(h, out uint processus);
                 if (processus == NotreProcessus) continue;
                 // Une fenêtre transparente à la souris, d'outil ou qui ne s'active pas ne compte pas.
                 int style = Win.GetWindowLong(h, Win.GWL_EXSTYLE);
