@@ -360,8 +360,8 @@ namespace Pointeur
         private static string NomTouche(Keys touche)
         {
             if (touche >= Keys.A && touche <= Keys.Z) return touche.ToString();
-            if (touche >= Keys.D0 && touche <= Keys.D9) return ((int)touche - 48).ToString();
-            if (touche >= Keys.F1 && touche <= Keys.F24) return "F" + ((int)touche - 111);
+            if (touche >= Keys.D0 && touche <= Keys.D9) return (touche - Keys.D0).ToString();
+            if (touche >= Keys.F1 && touche <= Keys.F24) return "F" + (touche - Keys.F1 + 1);
             return "";
         }
 

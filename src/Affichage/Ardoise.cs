@@ -56,9 +56,9 @@ namespace Pointeur.Affichage {
         protected override CreateParams CreateParams {
             get {
                 CreateParams cp = base.CreateParams;
-                cp.Style = unchecked((int)0x80000000);
+                cp.Style = unchecked((int)Win.WS_POPUP);
                 // TOPMOST : le dessin doit rester visible au-dessus des fenêtres que l'on entoure.
-                cp.ExStyle |= 0x08000000 | 0x00080000 | 0x00000080 | 0x00000008;
+                cp.ExStyle |= Win.WS_EX_NOACTIVATE | Win.WS_EX_LAYERED | Win.WS_EX_TOOLWINDOW | Win.WS_EX_TOPMOST;
                 return cp;
             }
         }

@@ -53,7 +53,7 @@ namespace Pointeur.Coeur
         public static double DiametreDuClic(int etape, int entier)
         {
             int e = Borner(etape, 0, EtapesDuClic - 1);
-            double retrecissement = 1.0 - 0.86 * e / (EtapesDuClic - 1);
+            double retrecissement = 1.0 - (1.0 - FinDuClic) * e / (EtapesDuClic - 1);
             return Math.Max(1, entier) * retrecissement;
         }
 
