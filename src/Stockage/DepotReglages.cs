@@ -5,7 +5,7 @@ using Pointeur.Coeur;
 
 namespace Pointeur.Stockage
 {
-    /// <summary>Enregistre les réglages dans %APPDATA%\Eryn-Halo\reglages.ini.</summary>
+    /// <summary>Enregistre les réglages dans %APPDATA%\Priraro-Halo\reglages.ini.</summary>
     internal sealed class DepotReglages : IDepotReglages
     {
         private readonly string _chemin = Path.Combine(

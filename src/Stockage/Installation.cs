@@ -99,7 +99,7 @@ namespace Pointeur.Stockage
         /// <summary>Le programme lancé est déjà celui installé ? (sinon : première ouverture après un téléchargement)</summary>
         public static bool EstLeProgrammeInstalle(string fichier)
         {
-            // FullPath : un simple « ..\Eryn-Halo\Priraro Halo.exe » dirait oui alors que ce n'est pas lui.
+            // FullPath : un simple « ..\Priraro-Halo\Priraro Halo.exe » dirait oui alors que ce n'est pas lui.
             return string.Equals(Path.GetFullPath(fichier), Path.GetFullPath(Programme),
                 StringComparison.OrdinalIgnoreCase);
         }
