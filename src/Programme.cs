@@ -22,13 +22,13 @@ namespace Pointeur
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
 
-            if (Array.IndexOf(options, "--desinstaller") >= 0)
+            if (Array.IndexOf(options, Installation.OptionDesinstaller) >= 0)
             {
                 Desinstaller();
                 return;
             }
             // Lancée par une autre copie, qui a déjà réglé l'installation
-            if (Array.IndexOf(options, "--direct") < 0 && LaisserLaPlace()) return;
+            if (Array.IndexOf(options, Installation.OptionDirect) < 0 && LaisserLaPlace()) return;
 
             bool premier;
             Mutex verrou;
@@ -57,13 +57,13 @@ namespace Pointeur
                         var fil = SynchronizationContext.Current ?? new WindowsFormsSynchronizationContext();
                         var enAttente = ThreadPool.RegisterWaitForSingleObject(arret,
                             (e, delai) => fil.Post(_ => controleur.Quitter(), null), null, -1, true);
-                        var pending = ThreadPool.RegisterWaitForSingleObject(appel,
+                        var rappelEnAttente = ThreadPool.RegisterWaitForSingleObject(appel,
                             (e, delai) => fil.Post(_ => controleur.MontrerLaBarre(), null), null, -1, false);
                         Application.Run(controleur);
                         enAttente.Unregister(null);
-                        pending.Unregister(null);
+                        rappelEnAttente.Unregister(null);
                         GC.KeepAlive(enAttente);
-                        GC.KeepAlive(pending);
+                        GC.KeepAlive(rappelEnAttente);
                     }
                     finally { controleur.Dispose(); }
                 }
@@ -74,26 +74,26 @@ namespace Pointeur
         private const string NomArret = "Pointeur-Priraro-demande-d-arret";
         private const string NomRappel = "Pointeur-Priraro-montrer-la-barre";
 
-        private const string EncoreOuvert = "Priraro Halo est encore ouvert. Quittez-le (icône près de l'horloge, « Quitter »), puis recommencez.";
+        private const string EncoreOuvert = "Priraro Halo" + ResteOuvert;
 
-        private const string PrecedentEncoreOuvert = "Priraro Pointeur est encore ouvert. Quittez-le (icône près de l'horloge, « Quitter »), puis recommencez.";
+        private const string PrecedentEncoreOuvert = "Priraro Pointeur" + ResteOuvert;
 
         private static bool LaisserLaPlace()
         {
             string ceFichier = Application.ExecutablePath;
-            bool deCetteSession = Installation.DossierSur(Installation.Dossier, Environment.SpecialFolder.LocalApplicationData, "Priraro-Halo");
+            bool deCetteSession = Installation.DossierSur(Installation.Dossier, Environment.SpecialFolder.LocalApplicationData, Installation.NomDossier);
             if (!deCetteSession) return false;
 
-            String question;
+            string question;
             var depot = new DepotReglages();
             string version = Application.ProductVersion.Split('+')[0];
-            string lisezLaBarre = EncoreOuvert;
+            string messageEncoreOuvert = EncoreOuvert;
             bool dejaRepondu = depot.Charger().InstallationSansQuestion == version;
 
             if (!Installation.EstInstalle() && Installation.PrecedentInstalle())
             {
                 if (dejaRepondu && UneCopieTourne()) return false;
-                lisezLaBarre = PrecedentEncoreOuvert;
+                messageEncoreOuvert = PrecedentEncoreOuvert;
                 question = "Priraro Pointeur s'appelle maintenant Priraro Halo.\n\n"
                     + "La version installée sur ce PC porte encore l'ancien nom.\n"
                     + "La remplacer par Priraro Halo ? Vos réglages sont conservés.\n\n"
@@ -135,7 +135,7 @@ namespace Pointeur
             string echec = null;
             using (var fermee = FermerCelleQuiTourne())
             {
-                if (fermee == null) echec = lisezLaBarre;
+                if (fermee == null) echec = messageEncoreOuvert;
                 else
                 {
                     if (oui) echec = Installation.Installer(ceFichier, version);
@@ -150,9 +150,9 @@ namespace Pointeur
                 }
             }
 
-            if (echec == lisezLaBarre)
+            if (echec == messageEncoreOuvert)
             {
-                MessageBox.Show(lisezLaBarre, "Priraro Halo");
+                MessageBox.Show(messageEncoreOuvert, "Priraro Halo");
                 return true;
             }
             if (!oui) return false;
@@ -202,7 +202,7 @@ namespace Pointeur
         {
             try
             {
-                var info = new ProcessStartInfo(Installation.Programme, "--direct");
+                var info = new ProcessStartInfo(Installation.Programme, Installation.OptionDirect);
                 info.UseShellExecute = false;
                 info.WorkingDirectory = Installation.Dossier;
 

@@ -9,7 +9,7 @@ namespace Pointeur.Stockage
     internal sealed class DepotReglages : IDepotReglages
     {
         private readonly string _chemin = Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Priraro-Halo", "reglages.ini");
+            Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), Installation.NomDossier, "reglages.ini");
         private static readonly string[] AnciensDossiers = { "Pointeur-Priraro", "Pointeur" };
         private static string AncienChemin(string dossier) => Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), dossier, "reglages.ini");
