@@ -306,7 +306,7 @@ namespace Pointeur
         {
             if (_raccourcisSuspendus) return;
 
-            var ce_qui_est_attendu = new[]
+            var attendus = new[]
             {
                 Tuple.Create(_reglages.HaloRaccourci, _reglages.HaloRaccourciActif, Fonction.Halo),
                 Tuple.Create(_reglages.ClicsRaccourci, _reglages.ClicsRaccourciActif, Fonction.Clics),
@@ -317,7 +317,7 @@ namespace Pointeur
             };
 
             string signature = "";
-            foreach (var item in ce_qui_est_attendu)
+            foreach (var item in attendus)
             {
                 signature += (item.Item2 ? item.Item1.ToString() : "") + "|";
             }
@@ -328,7 +328,7 @@ namespace Pointeur
             _raccourcis.ToutRetirer();
 
             var pertes = new List<string>();
-            foreach (var item in ce_qui_est_attendu)
+            foreach (var item in attendus)
             {
                 Fonction fonction = item.Item3;
                 if (item.Item2 && !_raccourcis.Ajouter(item.Item1, () => Basculer(fonction)))

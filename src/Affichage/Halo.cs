@@ -48,22 +48,22 @@ namespace Pointeur.Affichage {
 
         /// <summary>Sert à l'affichage en direct comme à l'aperçu dans la fenêtre des réglages</summary>
         internal static Bitmap Dessiner(Reglages r, double echelle) {
-            int rayon = Calculs.EnPixels(r.HaloTaille, echelle);
-            Bitmap image = new Bitmap(rayon + 4, rayon + 4, PixelFormat.Format32bppArgb);
+            int diametre = Calculs.EnPixels(r.HaloTaille, echelle);
+            Bitmap image = new Bitmap(diametre + 4, diametre + 4, PixelFormat.Format32bppArgb);
 
             using (Graphics g = Graphics.FromImage(image)) {
                 g.SmoothingMode = SmoothingMode.AntiAlias;
                 g.PixelOffsetMode = PixelOffsetMode.HighQuality;
 
                 Color anneau = Color.FromArgb((int)Calculs.Octet(r.HaloOpacite), r.HaloCouleur);
-                float epaisseur = Math.Min(Calculs.EnPixels(r.HaloEpaisseur, echelle), rayon / 2f);
+                float epaisseur = Math.Min(Calculs.EnPixels(r.HaloEpaisseur, echelle), diametre / 2f);
 
-                if (epaisseur >= rayon / 2f - 0.5f) {
+                if (epaisseur >= diametre / 2f - 0.5f) {
                     using (SolidBrush pinceau = new SolidBrush(anneau))
-                        g.FillEllipse(pinceau, 2, 2, rayon, rayon);
+                        g.FillEllipse(pinceau, 2, 2, diametre, diametre);
                 } else {
                     using (Pen stylo = new Pen(anneau, epaisseur))
-                        g.DrawEllipse(stylo, 2 + epaisseur / 2f, 2 + epaisseur / 2f, rayon - epaisseur, rayon - epaisseur);
+                        g.DrawEllipse(stylo, 2 + epaisseur / 2f, 2 + epaisseur / 2f, diametre - epaisseur, diametre - epaisseur);
                 }
             }
             return image;

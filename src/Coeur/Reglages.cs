@@ -91,8 +91,8 @@ namespace Pointeur.Coeur
             r.BarreX = f.Entier("barre", "x", d.BarreX, -100000, 100000);
             r.BarreY = f.Entier("barre", "y", d.BarreY, -100000, 100000);
             string sansQuestion = f.Texte("installation", "ne_plus_proposer", "");
-            r.InstallationSansQuestion = sansQuestion.Length <= 20 && Version.TryParse(sansQuestion, out var v2)
-                ? v2.ToString() : "";
+            r.InstallationSansQuestion = sansQuestion.Length <= 20 && Version.TryParse(sansQuestion, out var lue)
+                ? lue.ToString() : "";
 
             return r;
         }
