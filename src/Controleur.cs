@@ -340,7 +340,7 @@ namespace Pointeur
             // Échap ne sert que pendant le dessin, pour le quitter.
             if (_reglages.DessinActif)
             {
-                _raccourcis.Ajouter(new Raccourci { Touche = (int)System.Windows.Forms.Keys.Escape },
+                _raccourcis.Ajouter(new Raccourci { Touche = (int)Keys.Escape },
                     () => Modifier(r => r.DessinActif = false));
             }
 
@@ -408,7 +408,7 @@ namespace Pointeur
             }
         }
 
-        void SurChangementEcrans(object expediteur, System.EventArgs e)
+        void SurChangementEcrans(object expediteur, EventArgs e)
         {
             Ecrans.Oublier();
             Appliquer(true);

@@ -84,8 +84,8 @@ namespace Pointeur
             g.FillRectangle(Brushes.White, cadre);
             cadre.Inflate(-hauteur * 0.07f, -hauteur * 0.07f);
             LogoMoulin.Dessiner(g, cadre);
-            using (var titre = Affichage.Polices.Creer(hauteur * 0.42f))
-            using (var sousTitre = Affichage.Polices.Creer(hauteur * 0.2f))
+            using (var titre = Polices.Creer(hauteur * 0.42f))
+            using (var sousTitre = Polices.Creer(hauteur * 0.2f))
             using (var pinceau = new SolidBrush(Turquoise))
             {
                 g.DrawString("Priraro Halo", titre, Brushes.White, hauteur * 1.1f, hauteur * 0.1f);
@@ -439,7 +439,7 @@ namespace Pointeur
                 g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
                 var taille = signature.Height;
                 LogoMoulin.Dessiner(g, new RectangleF(0, 0, taille, taille));
-                using (var police = Affichage.Polices.Creer(taille * 0.33f))
+                using (var police = Polices.Creer(taille * 0.33f))
                 using (var pinceau = new SolidBrush(Violet))
                     g.DrawString("Fait par Priraro Formations, www.formations.example", police, pinceau, taille * 1.25f, taille * 0.24f);
             };

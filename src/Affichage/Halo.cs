@@ -55,7 +55,7 @@ namespace Pointeur.Affichage {
                 g.SmoothingMode = SmoothingMode.AntiAlias;
                 g.PixelOffsetMode = PixelOffsetMode.HighQuality;
 
-                Color anneau = Color.FromArgb((int)Calculs.Octet(r.HaloOpacite), r.HaloCouleur);
+                Color anneau = Color.FromArgb(Calculs.Octet(r.HaloOpacite), r.HaloCouleur);
                 float epaisseur = Math.Min(Calculs.EnPixels(r.HaloEpaisseur, echelle), diametre / 2f);
 
                 if (epaisseur >= diametre / 2f - 0.5f) {

@@ -10,7 +10,7 @@ namespace Pointeur.Coeur
     /// </summary>
     public sealed class Trace
     {
-        public readonly List<System.Drawing.Point> Points = new List<System.Drawing.Point>();
+        public readonly List<Point> Points = new List<Point>();
         public OutilDessin Outil;
         public Color Couleur;
         public int Epaisseur;
@@ -30,7 +30,7 @@ namespace Pointeur.Coeur
         {
             for (int i = 0; i < Points.Count; i++)
             {
-                Points[i] = new System.Drawing.Point(Points[i].X + dx, Points[i].Y + dy);
+                Points[i] = new Point(Points[i].X + dx, Points[i].Y + dy);
             }
         }
 
@@ -39,7 +39,7 @@ namespace Pointeur.Coeur
         /// chaque point du mouvement, les autres n'en gardent que le premier
         /// et le dernier.
         /// </summary>
-        public void Prolonger(System.Drawing.Point point)
+        public void Prolonger(Point point)
         {
             if (Outil == OutilDessin.Crayon || Outil == OutilDessin.Gomme || Points.Count < 2)
             {

@@ -29,7 +29,7 @@ namespace Pointeur.Coeur
         /// La pointe de l'outil flèche : un triangle dont le sommet est au
         /// bout du trait, aucun point quand le trait fait moins d'un pixel.
         /// </summary>
-        public static PointF[] PointeDeFleche(System.Drawing.Point debut, System.Drawing.Point fin, float taille)
+        public static PointF[] PointeDeFleche(Point debut, Point fin, float taille)
         {
             double dx = fin.X - debut.X;
             double dy = fin.Y - debut.Y;
@@ -47,7 +47,7 @@ namespace Pointeur.Coeur
 
             return new[]
             {
-                new PointF((float)fin.X, (float)fin.Y),
+                new PointF(fin.X, fin.Y),
                 new PointF((float)(baseX - (uy * demiLargeur)), (float)(baseY + (ux * demiLargeur))),
                 new PointF((float)(baseX + (uy * demiLargeur)), (float)(baseY - (ux * demiLargeur))),
             };
@@ -57,7 +57,7 @@ namespace Pointeur.Coeur
         /// La boîte d'un outil rectangulaire ou elliptique, les angles dans
         /// n'importe quel ordre.
         /// </summary>
-        public static Rectangle Cadre(System.Drawing.Point a, System.Drawing.Point b)
+        public static Rectangle Cadre(Point a, Point b)
         {
             return Rectangle.FromLTRB(Math.Min(a.X, b.X), Math.Min(a.Y, b.Y), Math.Max(a.X, b.X), Math.Max(a.Y, b.Y));
         }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 namespace Pointeur.Coeur
 {
     /// <summary>Noms des touches dont le texte n'est pas le caractère imprimé : touches de fonction, navigation, modificateurs.</summary>
-    public static partial class NomsTouches
+    public static class NomsTouches
     {
         public const int MAJ = 0x10, CTRL = 0x11, ALT = 0x12;
         public const int MAJ_GAUCHE = 0xA0, MAJ_DROITE = 0xA1, CTRL_GAUCHE = 0xA2, CTRL_DROITE = 0xA3;
