@@ -66,9 +66,9 @@ namespace Pointeur.Coeur
                 }
             }
 
-            bool indicatifSeul = raccourci.Touche >= 0x70 && raccourci.Touche <= 0x87; // F1 à F24
+            bool toucheDeFonction = raccourci.Touche >= 0x70 && raccourci.Touche <= 0x87; // F1 à F24
             bool modifie = (raccourci.Modificateurs & (Modificateurs.Alt | Modificateurs.Ctrl | Modificateurs.Win)) != 0;
-            return indicatifSeul || modifie;
+            return toucheDeFonction || modifie;
         }
 
         /// <summary>
