@@ -66,7 +66,7 @@ namespace Pointeur.Affichage {
         protected override bool ShowWithoutActivation { get { return true; } }
 
         /// <summary>
-        /// Allume ou éteint le mode dessin. Le calque n'est créé que lorsqu'on dessine, et il est bu
+        /// Allume ou éteint le mode dessin. Le calque n'est créé que lorsqu'on dessine, et il est libéré
         /// une fois le tableau effacé : le dessin est un outil de cours, pas un programme qui tourne
         /// en permanence dans la mémoire.
         /// </summary>
@@ -144,7 +144,7 @@ namespace Pointeur.Affichage {
 
         /// <summary>
         /// Le dessin ne sert qu'à une démonstration le temps qu'elle dure : quand le mode est éteint
-        /// et qu'il n'y a plus rien à montrer, le calque est bu et la mémoire rendue.
+        /// et qu'il n'y a plus rien à montrer, le calque est libéré et la mémoire rendue.
         /// </summary>
         void FermerSiInutile() {
             if (!EnDessin && !ADesTraces) Fermer();
